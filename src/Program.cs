@@ -26,19 +26,15 @@ class Program
         Console.WriteLine("Launcher : " + args[1]);
         Console.WriteLine("Update   : " + args[2]);
 
-        int pid;
-
         // A non-numeric PID skips the wait and goes straight to copying.
-        if (int.TryParse(args[0], out pid))
+        if (int.TryParse(args[0], out int pid))
         {
             try
             {
                 Console.WriteLine();
                 Console.WriteLine("Waiting launcher...");
 
-                var p = Process.GetProcessById(pid);
-
-                p.WaitForExit();
+                Process.GetProcessById(pid).WaitForExit();
 
                 Console.WriteLine("Launcher closed.");
             }
